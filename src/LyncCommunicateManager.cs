@@ -357,6 +357,7 @@ namespace LyncCommunicateLib
                     CurrentLyncClient.StateChanged -= Client_StateChanged;
                     CurrentLyncClient.ClientDisconnected -= Client_ClientDisconnected;
                     CurrentLyncClient = null;
+                    AllConversationLst = null;
                 }
 
                 Logger.Instance.Log(LogLevel.Info, ClassName, "Client_ClientDisconnected",
