@@ -14,10 +14,8 @@ namespace Microsoft.Lync.Model
         SigningOut
     }
 
-    [Flags]
     public enum ClientCapabilities
     {
-        None = 0,
         AudioVideo = 1
     }
 
