@@ -186,8 +186,8 @@ namespace LyncCommunicateLib
         /// Rebuilds the held and message lists and the current call from allCnvs. If the client is
         /// unavailable, it returns false and leaves all three untouched. A conversation in a
         /// connected, connecting or ringing state becomes the current call, and when several match,
-        /// the last one wins. A held conversation goes to the held list, and any other state goes
-        /// to the message list.
+        /// the last one wins. A held conversation goes to the held list, after the calls that were
+        /// held before it and are still held, and any other state goes to the message list.
         /// </summary>
         private bool ClassifyAllConversations(List<Conversation> allCnvs,
             ref Conversation onlineConversation,
@@ -201,14 +201,15 @@ namespace LyncCommunicateLib
                 return result;
             }
 
-            // The lists are cleared before the loop, so an exception partway through leaves them
-            // only partly filled.
-            onHoldCnvs.Clear();
+            // The message list and the current call are reset before the loop, so an exception
+            // partway through leaves the lists only partly filled.
             msgCnvs.Clear();
             onlineConversation = null;
 
             try
             {
+                // The held list keeps its order, so its last entry stays the most recently held call.
+                onHoldCnvs.RemoveAll(cnv => !allCnvs.Contains(cnv) || ModalityState.OnHold != cnv.Modalities[ModalityTypes.AudioVideo].State);
                 foreach (var cnv in allCnvs)
                 {
                     // Audio or Video is Connected, being Connected or Notified
@@ -254,24 +255,29 @@ namespace LyncCommunicateLib
             bool result = false;
             try
             {
-                RegistryKey rk = Registry.LocalMachine.OpenSubKey(Skype2016RegPath);
-                if (null != rk)
+                using (RegistryKey rk = Registry.LocalMachine.OpenSubKey(Skype2016RegPath))
                 {
-                    // Reads the key's unnamed default value, which holds the executable path.
-                    string SkypeExePath = (String)rk.GetValue("");
-                    if (!string.IsNullOrEmpty(SkypeExePath))
-                        new Process()
-                        {
-                            StartInfo =
+                    if (null != rk)
+                    {
+                        // Reads the key's unnamed default value, which holds the executable path.
+                        string SkypeExePath = (String)rk.GetValue("");
+                        if (!string.IsNullOrEmpty(SkypeExePath))
+                            using (Process process = new Process()
                             {
-                                FileName = SkypeExePath,
-                                UseShellExecute = false,
-                                RedirectStandardInput = true,
-                                RedirectStandardOutput = true,
-                                RedirectStandardError = true,
-                                CreateNoWindow = true
+                                StartInfo =
+                                {
+                                    FileName = SkypeExePath,
+                                    UseShellExecute = false,
+                                    RedirectStandardInput = true,
+                                    RedirectStandardOutput = true,
+                                    RedirectStandardError = true,
+                                    CreateNoWindow = true
+                                }
+                            })
+                            {
+                                process.Start();
                             }
-                        }.Start();
+                    }
                 }
                 result = true;
             }
@@ -661,6 +667,9 @@ namespace LyncCommunicateLib
                         IfCurrIsRaiseHand = true;
                     }
 
+                    // The ended call is kept here, because the held call may have become current
+                    // again by the time the Disconnected event arrives.
+                    Conversation endedConversation = IncomingorCallingConversation;
                     handler = (s, e) =>
                     {
                         if (e.NewState == ModalityState.Disconnected)
@@ -668,11 +677,14 @@ namespace LyncCommunicateLib
                             // A disconnected call keeps its conversation (for example, an open
                             // message window), so it is filed with the message conversations
                             // rather than dropped.
-                            if (!MsgConversationLst.Contains(IncomingorCallingConversation))
+                            if (!MsgConversationLst.Contains(endedConversation))
                             {
-                                MsgConversationLst.Add(IncomingorCallingConversation);
+                                MsgConversationLst.Add(endedConversation);
                             }
-                            IncomingorCallingConversation = null;
+                            if (IncomingorCallingConversation == endedConversation)
+                            {
+                                IncomingorCallingConversation = null;
+                            }
 
                             avModality.ModalityStateChanged -= handler;
                             handler = null;
@@ -801,7 +813,7 @@ namespace LyncCommunicateLib
 
         /// <summary>
         /// Starts an asynchronous connect. The matching End call runs in the callback, and the
-        /// result is not awaited.
+        /// result is not awaited, so true means that the connect has started.
         /// </summary>
         public bool ConnectAudioConversation(AVModality avModality)
         {
@@ -819,6 +831,7 @@ namespace LyncCommunicateLib
                 var asyncOperationHandler = new AsyncOperationHandler(avModality.EndConnect);
                 AsyncCallback callback = asyncOperationHandler.Callback;
                 avModality.BeginConnect(callback, null);
+                result = true;
             }
             catch (Exception ex)
             {
@@ -841,6 +854,7 @@ namespace LyncCommunicateLib
                 var asyncOperationHandler = new AsyncOperationHandler(avModality.EndDisconnect);
                 AsyncCallback callback = asyncOperationHandler.Callback;
                 avModality.BeginDisconnect(ModalityDisconnectReason.None, callback, null);
+                result = true;
             }
             catch (Exception ex)
             {
@@ -865,6 +879,7 @@ namespace LyncCommunicateLib
             try
             {
                 avModality.Accept();
+                result = true;
             }
             catch (Exception ex)
             {
@@ -889,6 +904,7 @@ namespace LyncCommunicateLib
             try
             {
                 avModality.Reject(ModalityDisconnectReason.None);
+                result = true;
             }
             catch (Exception ex)
             {
@@ -915,6 +931,7 @@ namespace LyncCommunicateLib
                 var asyncOperationHandler = new AsyncOperationHandler(avModality.EndHold);
                 AsyncCallback callback = asyncOperationHandler.Callback;
                 avModality.BeginHold(callback, null);
+                result = true;
             }
             catch (Exception ex)
             {
@@ -941,6 +958,7 @@ namespace LyncCommunicateLib
                 var asyncOperationHandler = new AsyncOperationHandler(avModality.EndRetrieve);
                 AsyncCallback callback = asyncOperationHandler.Callback;
                 avModality.BeginRetrieve(callback, null);
+                result = true;
             }
             catch (Exception ex)
             {
