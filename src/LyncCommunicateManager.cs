@@ -813,7 +813,7 @@ namespace LyncCommunicateLib
 
         /// <summary>
         /// Starts an asynchronous connect. The matching End call runs in the callback, and the
-        /// result is not awaited, so true means that the connect has started.
+        /// result is not awaited.
         /// </summary>
         public bool ConnectAudioConversation(AVModality avModality)
         {
