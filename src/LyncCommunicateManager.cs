@@ -698,8 +698,7 @@ namespace LyncCommunicateLib
                     // Raise to default incall conversation
                     if (IfCurrIsRaiseHand && HoldConversationLst.Count >= 1 && IsExistForcedHoldOn)
                     {
-                        Conversation tempconv = HoldConversationLst[HoldConversationLst.Count - 1];
-                        IncomingorCallingConversation = tempconv;
+                        IncomingorCallingConversation = HoldConversationLst[HoldConversationLst.Count - 1];
                         HoldConversationLst.RemoveAt(HoldConversationLst.Count - 1);
                     }
                     return true;
