@@ -827,9 +827,7 @@ namespace LyncCommunicateLib
             }
             try
             {
-                var asyncOperationHandler = new AsyncOperationHandler(avModality.EndConnect);
-                AsyncCallback callback = asyncOperationHandler.Callback;
-                avModality.BeginConnect(callback, null);
+                avModality.BeginConnect(new AsyncOperationHandler(avModality.EndConnect).Callback, null);
                 result = true;
             }
             catch (Exception ex)
@@ -850,9 +848,7 @@ namespace LyncCommunicateLib
             }
             try
             {
-                var asyncOperationHandler = new AsyncOperationHandler(avModality.EndDisconnect);
-                AsyncCallback callback = asyncOperationHandler.Callback;
-                avModality.BeginDisconnect(ModalityDisconnectReason.None, callback, null);
+                avModality.BeginDisconnect(ModalityDisconnectReason.None, new AsyncOperationHandler(avModality.EndDisconnect).Callback, null);
                 result = true;
             }
             catch (Exception ex)
@@ -927,9 +923,7 @@ namespace LyncCommunicateLib
             }
             try
             {
-                var asyncOperationHandler = new AsyncOperationHandler(avModality.EndHold);
-                AsyncCallback callback = asyncOperationHandler.Callback;
-                avModality.BeginHold(callback, null);
+                avModality.BeginHold(new AsyncOperationHandler(avModality.EndHold).Callback, null);
                 result = true;
             }
             catch (Exception ex)
@@ -954,9 +948,7 @@ namespace LyncCommunicateLib
             }
             try
             {
-                var asyncOperationHandler = new AsyncOperationHandler(avModality.EndRetrieve);
-                AsyncCallback callback = asyncOperationHandler.Callback;
-                avModality.BeginRetrieve(callback, null);
+                avModality.BeginRetrieve(new AsyncOperationHandler(avModality.EndRetrieve).Callback, null);
                 result = true;
             }
             catch (Exception ex)
