@@ -656,7 +656,7 @@ namespace LyncCommunicateLib
                 }
                 if (null != IncomingorCallingConversation)
                 {
-                    bool IfCurrIsRaiseHand = false;
+                    bool IfCurrIsRinging = false;
 
                     avModality = (AVModality)IncomingorCallingConversation.Modalities[ModalityTypes.AudioVideo];
                     // Records whether the current call was still ringing before the end request.
@@ -664,7 +664,7 @@ namespace LyncCommunicateLib
                     // can change once the reject goes through.
                     if (ModalityState.Notified == avModality.State)
                     {
-                        IfCurrIsRaiseHand = true;
+                        IfCurrIsRinging = true;
                     }
 
                     // The ended call is kept here, because the held call may have become current
@@ -696,7 +696,7 @@ namespace LyncCommunicateLib
 
 
                     // Raise to default incall conversation
-                    if (IfCurrIsRaiseHand && HoldConversationLst.Count >= 1 && IsExistForcedHoldOn)
+                    if (IfCurrIsRinging && HoldConversationLst.Count >= 1 && IsExistForcedHoldOn)
                     {
                         IncomingorCallingConversation = HoldConversationLst[HoldConversationLst.Count - 1];
                         HoldConversationLst.RemoveAt(HoldConversationLst.Count - 1);
